@@ -56,7 +56,7 @@ namespace Gantry
             File.WriteAllText(StatePath, Json.Serialize(s));
         }
 
-        static string Sha256(string path)
+        internal static string Sha256(string path)
         {
             using (var sha = SHA256.Create())
             using (var fs = File.OpenRead(path))
@@ -94,8 +94,8 @@ namespace Gantry
 
         string Local(string p)
         {
-            var full = Path.GetFullPath(Path.Combine(Dir, p.Replace('/', '\\')));
-            if (!full.StartsWith(Path.GetFullPath(Dir).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
+            var full = Path.GetFullPath(Path.Combine(Dir, p.Replace('/', Path.DirectorySeparatorChar)));
+            if (!full.StartsWith(Path.GetFullPath(Dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new IOException("bad path in manifest: " + p);
             return full;
         }
